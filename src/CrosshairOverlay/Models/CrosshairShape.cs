@@ -1,0 +1,8 @@
+namespace CrosshairOverlay.App.Models
+{
+    public enum CrosshairShape
+    {
+        Cross,
+        Dot
+    }
+}
