@@ -172,6 +172,13 @@ namespace CrosshairOverlay.App
                 // Continue even if license check fails
             }
 
+            if (Array.IndexOf(e.Args, "--stress-test") >= 0)
+            {
+                new Tools.StressTestRunner().ShowDialog();
+                Shutdown();
+                return;
+            }
+
             _overlay = new MainWindow(_settings);
             
             // Set window icon to match tray icon
