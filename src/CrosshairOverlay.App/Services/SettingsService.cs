@@ -4,9 +4,6 @@ using System.Text.Json;
 using System.Text.Json.Serialization;
 using CrosshairOverlay.App.Models;
 
-// Alias to avoid ambiguity
-using CSettings = CrosshairOverlay.App.Models.CrosshairSettings;
-
 namespace CrosshairOverlay.App.Services
 {
     public sealed class SettingsService
@@ -36,12 +33,12 @@ namespace CrosshairOverlay.App.Services
             _backupPath = Path.Combine(settingsDir, "settings.json.backup");
         }
 
-        public CSettings Load()
+        public CrosshairSettings Load()
         {
             if (!File.Exists(_settingsPath))
             {
                 _logger?.LogInfo("SettingsService.Load", "Settings file not found, using defaults");
-                return CSettings.CreateDefault();
+                return CrosshairSettings.CreateDefault();
             }
 
             try
@@ -51,7 +48,7 @@ namespace CrosshairOverlay.App.Services
                 if (string.IsNullOrWhiteSpace(json))
                 {
                     _logger?.LogWarning("SettingsService.Load", "Settings file is empty, using defaults");
-                    return CSettings.CreateDefault();
+                    return CrosshairSettings.CreateDefault();
                 }
 
                 var options = new JsonSerializerOptions
@@ -64,12 +61,12 @@ namespace CrosshairOverlay.App.Services
                     PropertyNamingPolicy = JsonNamingPolicy.CamelCase
                 };
 
-                var settings = JsonSerializer.Deserialize<CSettings>(json, options);
+                var settings = JsonSerializer.Deserialize<CrosshairSettings>(json, options);
 
                 if (settings == null)
                 {
                     _logger?.LogWarning("SettingsService.Load", "Failed to deserialize settings, using defaults");
-                    return CSettings.CreateDefault();
+                    return CrosshairSettings.CreateDefault();
                 }
 
                 _logger?.LogInfo("SettingsService.Load", "Settings loaded successfully");
@@ -84,7 +81,7 @@ namespace CrosshairOverlay.App.Services
                 if (backup != null)
                     return backup;
 
-                return CSettings.CreateDefault();
+                return CrosshairSettings.CreateDefault();
             }
             catch (UnauthorizedAccessException accessEx)
             {
@@ -98,7 +95,7 @@ namespace CrosshairOverlay.App.Services
                 if (backup != null)
                     return backup;
                     
-                return CSettings.CreateDefault();
+                return CrosshairSettings.CreateDefault();
             }
             catch (Exception ex)
             {
@@ -107,11 +104,11 @@ namespace CrosshairOverlay.App.Services
                 if (backup != null)
                     return backup;
                     
-                return CSettings.CreateDefault();
+                return CrosshairSettings.CreateDefault();
             }
         }
 
-        private CSettings? TryLoadBackup()
+        private CrosshairSettings? TryLoadBackup()
         {
             try
             {
@@ -129,7 +126,7 @@ namespace CrosshairOverlay.App.Services
                         PropertyNamingPolicy = JsonNamingPolicy.CamelCase
                     };
                     
-                    var backup = JsonSerializer.Deserialize<CSettings>(json, options);
+                    var backup = JsonSerializer.Deserialize<CrosshairSettings>(json, options);
                     if (backup != null)
                     {
                         _logger?.LogInfo("SettingsService.TryLoadBackup", "Successfully loaded from backup");
@@ -145,7 +142,7 @@ namespace CrosshairOverlay.App.Services
             return null;
         }
 
-        public void Save(CSettings settings)
+        public void Save(CrosshairSettings settings)
         {
             if (settings == null)
             {
