@@ -212,7 +212,7 @@ namespace CrosshairOverlay.App.Services
                 JsonSerializerOptions options)
             {
                 var hex = reader.GetString() ?? "#00FF00";
-                return (System.Windows.Media.Color)ColorConverterUtility.ConvertFromString(hex);
+                return (System.Windows.Media.Color)System.Windows.Media.ColorConverter.ConvertFromString(hex);
             }
 
             public override void Write(
@@ -223,12 +223,6 @@ namespace CrosshairOverlay.App.Services
                 var hex = $"#{value.R:X2}{value.G:X2}{value.B:X2}";
                 writer.WriteStringValue(hex);
             }
-        }
-
-        private static class ColorConverterUtility
-        {
-            public static object ConvertFromString(string hex)
-                => System.Windows.Media.ColorConverter.ConvertFromString(hex);
         }
     }
 }
