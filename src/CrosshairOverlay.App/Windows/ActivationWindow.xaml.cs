@@ -89,8 +89,8 @@ namespace CrosshairOverlay.App.Windows
                         var hwnd = new WindowInteropHelper(this).Handle;
                         if (hwnd != IntPtr.Zero)
                         {
-                            // SWP_NOSIZE | SWP_NOMOVE | SWP_NOACTIVATE | SWP_SHOWWINDOW
-                            Interop.Win32.SetWindowPos(hwnd, Interop.Win32.HWND_TOPMOST, 0, 0, 0, 0, 0x0053u);
+                            Interop.Win32.SetWindowPos(hwnd, Interop.Win32.HWND_TOPMOST, 0, 0, 0, 0,
+                                Interop.Win32.SWP_NOSIZE | Interop.Win32.SWP_NOMOVE | Interop.Win32.SWP_NOACTIVATE | Interop.Win32.SWP_SHOWWINDOW);
                         }
                     };
                 }
