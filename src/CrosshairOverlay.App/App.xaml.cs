@@ -303,34 +303,34 @@ namespace CrosshairOverlay.App
                         
                         // Outer thick ring
                         float ringStrokeHalfWidth = outerRingStroke / 2f;
-                        var ringPen = new System.Drawing.Pen(crosshairColor, outerRingStroke);
-                        g.DrawEllipse(ringPen, 
+                        var pen = new System.Drawing.Pen(crosshairColor, outerRingStroke);
+                        g.DrawEllipse(pen, 
                             ringStrokeHalfWidth, 
                             ringStrokeHalfWidth, 
                             256f - outerRingStroke, 
                             256f - outerRingStroke);
                         
                         // Inner crosshair lines
-                        ringPen.Width = innerStroke;
-                        ringPen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
-                        ringPen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
+                        pen.Width = innerStroke;
+                        pen.StartCap = System.Drawing.Drawing2D.LineCap.Round;
+                        pen.EndCap = System.Drawing.Drawing2D.LineCap.Round;
                         
                         float innerEdge = ringStrokeHalfWidth;
                         float center = 128f;
                         
                         // Top vertical line
-                        g.DrawLine(ringPen, center, innerEdge, center, innerEdge + innerLength);
+                        g.DrawLine(pen, center, innerEdge, center, innerEdge + innerLength);
                         
                         // Bottom vertical line
-                        g.DrawLine(ringPen, center, 256f - innerEdge, center, 256f - innerEdge - innerLength);
+                        g.DrawLine(pen, center, 256f - innerEdge, center, 256f - innerEdge - innerLength);
                         
                         // Left horizontal line
-                        g.DrawLine(ringPen, innerEdge, center, innerEdge + innerLength, center);
+                        g.DrawLine(pen, innerEdge, center, innerEdge + innerLength, center);
                         
                         // Right horizontal line
-                        g.DrawLine(ringPen, 256f - innerEdge, center, 256f - innerEdge - innerLength, center);
+                        g.DrawLine(pen, 256f - innerEdge, center, 256f - innerEdge - innerLength, center);
                         
-                        ringPen.Dispose();
+                        pen.Dispose();
                     }
                     
                     // Convert bitmap to icon
@@ -696,11 +696,11 @@ namespace CrosshairOverlay.App
                                 var windowProcess = Process.GetProcessById((int)windowProcessId);
                                 if (windowProcess.ProcessName == currentProcessName)
                                 {
-                                    var className = new System.Text.StringBuilder(256);
-                                    Win32.GetWindowText(hWnd, className, 256);
+                                    var windowText = new System.Text.StringBuilder(256);
+                                    Win32.GetWindowText(hWnd, windowText, 256);
                                     
                                     // Look for our application's windows
-                                    var title = className.ToString();
+                                    var title = windowText.ToString();
                                     if (title.Contains("CrosshairOverlay") || 
                                         title.Contains("Crosshair") ||
                                         title.Contains("Settings") ||
